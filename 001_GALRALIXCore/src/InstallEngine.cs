@@ -241,13 +241,13 @@ public static class InstallEngine
     /// <c>--uninstall</c>.
     /// </summary>
     public static void CreateShortcuts(SetupConfig cfg, string installDir,
-                                        bool desktop, bool startMenu)
+                                        bool createDesktop, bool createStartMenu)
     {
         // LaunchTarget and IconFile are relative to the install folder.
         var target = Path.Combine(installDir, cfg.LaunchTarget);
         var icon = Path.Combine(installDir, cfg.IconFile);
 
-        if (desktop)
+        if (createDesktop)
         {
             try
             {
@@ -259,12 +259,14 @@ public static class InstallEngine
             catch { }
         }
 
-        if (!startMenu) return;
+        if (!createStartMenu) return;
 
         try
         {
             // Start Menu shortcuts go to the all-users Programs folder.
             var common = Environment.GetFolderPath(Environment.SpecialFolder.CommonPrograms);
+            // Where there is no such folder (Mono gives ""), the links would land in the working folder.
+            if (string.IsNullOrEmpty(common)) return;
             ShellLink.Create(Path.Combine(common, cfg.ShortcutName + ".lnk"),
                 target, installDir, icon, cfg.ProductName);
 
