@@ -194,8 +194,9 @@ public class SetupProcessTests : IDisposable
         var done = window.Expect("done");
         window.Send(new { cmd = "close" });
 
-        // What the uninstall leaves: the user's file and, off Windows, the running uninstaller.
-        Assert.Equal(2, done.GetProperty("leftFiles").GetInt32());
+        // What the uninstall leaves: the user's file, the file the runtime wrote and, off Windows,
+        // the running uninstaller.
+        Assert.Equal(3, done.GetProperty("leftFiles").GetInt32());
         Assert.True(window.Exited);
         Assert.False(File.Exists(Path.Combine(InstallDir, "Game.exe")));
         Assert.Null(Entry);
