@@ -2,27 +2,26 @@ using System.Security.Cryptography;
 
 namespace GALRALIX.Core;
 
-/// <summary>A read-only view of <c>length</c> bytes of a stream, starting at <c>offset</c>. The
+/// <summary>A read-only view of <c>length</c> bytes of a stream, starting at <c>offset</c>. It moves
+/// the underlying stream there once and then reads on, so nothing else may move it meanwhile; the
 /// underlying stream stays open when the view is disposed.</summary>
 public sealed class BoundedStream : Stream
 {
     private readonly Stream _inner;
-    private readonly long _offset;
     private readonly long _length;
     private long _position;
 
     public BoundedStream(Stream inner, long offset, long length)
     {
         _inner = inner;
-        _offset = offset;
         _length = length;
+        inner.Position = offset;
     }
 
     public override int Read(byte[] buffer, int offset, int count)
     {
         long left = _length - _position;
         if (left <= 0) return 0;
-        _inner.Position = _offset + _position;
         int n = _inner.Read(buffer, offset, (int)Math.Min(count, left));
         _position += n;
         return n;
