@@ -102,7 +102,7 @@ public class SetupProcessTests : IDisposable
             p.BeginErrorReadLine();
         }
 
-        public string Page => _lines.TryTake(out var path, 60_000) ? File.ReadAllText(path) : "";
+        public string ReadPage() => _lines.TryTake(out var path, 60_000) ? File.ReadAllText(path) : "";
 
         public void Send(object message) => _p.StandardInput.WriteLine(JsonSerializer.Serialize(message));
 
@@ -168,7 +168,7 @@ public class SetupProcessTests : IDisposable
     public void Wizard_ChecksInstallsAndLaunches()
     {
         using var window = new Window(Start("mono", $"\"{MakeSetup()}\""));
-        Assert.Contains("window.__BOOT__ = {\"name\":\"Test Game\"", window.Page);
+        Assert.Contains("window.__BOOT__ = {\"name\":\"Test Game\"", window.ReadPage());
 
         window.Send(new { cmd = "checks", path = InstallDir });
         Assert.Equal(4, window.Expect("checks").GetProperty("results").GetArrayLength());
