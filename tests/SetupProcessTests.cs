@@ -9,7 +9,7 @@ using Microsoft.Win32;
 namespace GALRALIX.Tests;
 
 /// <summary>The built setup file run as a process under Mono, as a user runs it, with its own home
-/// folder (desktop, Mono config) and registry key.</summary>
+/// folder (desktop, Mono config), temp folder and registry key.</summary>
 public class SetupProcessTests : IDisposable
 {
     private readonly string _dir = Path.Combine(Path.GetTempPath(), "glx-setup-" + Guid.NewGuid().ToString("N"));
@@ -74,6 +74,8 @@ public class SetupProcessTests : IDisposable
             WorkingDirectory = _dir,
         };
         psi.EnvironmentVariables["HOME"] = Home;
+        // The pages the windows write, among other temp files, go with the test's folder.
+        psi.EnvironmentVariables["TMPDIR"] = _dir;
         return Process.Start(psi)!;
     }
 
