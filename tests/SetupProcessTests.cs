@@ -193,6 +193,8 @@ public class SetupProcessTests : IDisposable
         using var window = new Window(Start("mono", $"\"{Path.Combine(InstallDir, InstallEngine.UninstallerName)}\""));
 
         window.Send(new { cmd = "uninstall" });
+        // A close while the uninstall runs is held off until it has ended.
+        window.Send(new { cmd = "close" });
         var done = window.Expect("done");
         window.Send(new { cmd = "close" });
 

@@ -112,9 +112,9 @@ internal sealed class UninstallForm : Form
                 break;
             case "close":
                 // _finished is true only after the uninstall has ended, with success or error, so
-                // self-delete is scheduled only then.
+                // self-delete is scheduled only then, and until then the close guard keeps the
+                // window open.
                 if (_finished) UninstallEngine.ScheduleSelfDelete(_installDir);
-                _finished = true;
                 Close();
                 break;
         }
