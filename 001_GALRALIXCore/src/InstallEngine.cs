@@ -263,12 +263,22 @@ public static class InstallEngine
 
         try
         {
-            // Start Menu shortcuts go to the all-users Programs folder.
+            // Start Menu shortcuts go to the all-users Programs folder, or, where that is denied
+            // (no admin rights), to the user's own, as the uninstall entry falls back to HKCU.
             var common = Environment.GetFolderPath(Environment.SpecialFolder.CommonPrograms);
             // Where there is no such folder (Mono gives ""), the links would land in the working folder.
             if (string.IsNullOrEmpty(common)) return;
-            ShellLink.Create(Path.Combine(common, cfg.ShortcutName + ".lnk"),
-                target, installDir, icon, cfg.ProductName);
+            try
+            {
+                ShellLink.Create(Path.Combine(common, cfg.ShortcutName + ".lnk"),
+                    target, installDir, icon, cfg.ProductName);
+            }
+            catch (UnauthorizedAccessException)
+            {
+                common = Environment.GetFolderPath(Environment.SpecialFolder.Programs);
+                ShellLink.Create(Path.Combine(common, cfg.ShortcutName + ".lnk"),
+                    target, installDir, icon, cfg.ProductName);
+            }
 
             var uninstaller = Path.Combine(installDir, UninstallerName);
             // The uninstall shortcut is made only when the uninstaller exists, and it uses the
