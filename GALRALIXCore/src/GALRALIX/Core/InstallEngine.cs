@@ -56,7 +56,7 @@ public static class InstallEngine
             // Added to the file list only when SetLanguage reports it wrote the file, so the
             // uninstaller removes it only then.
             if (AutopatchOption.SetLanguage(targetDir, Lang.Current))
-                installed.Add("AutopatchOption.opt");
+                installed.Add(AutopatchOption.FileName);
         }
         catch { }
 
@@ -134,7 +134,7 @@ public static class InstallEngine
         }
 
         // The legacy uninstall-manifest.json is superseded by the embedded list.
-        try { var old = Path.Combine(installDir, "uninstall-manifest.json"); if (File.Exists(old)) File.Delete(old); } catch { }
+        try { var old = Path.Combine(installDir, InstallRecord.ManifestName); if (File.Exists(old)) File.Delete(old); } catch { }
         return path;
     }
 
@@ -188,7 +188,7 @@ public static class InstallEngine
         // Check what the machine already has once, up front, rather than once per
         // redistributable.
         bool vc = SystemChecks.VcRedist(cfg).Passed;
-        bool dotnet = DotNetRuntime.IsInstalled(10);
+        bool dotnet = DotNetRuntime.IsInstalled(DotNetRuntime.Major);
         bool webview2 = SystemChecks.WebView2Installed();
         bool dx = SystemChecks.DirectXRuntime().Passed;
 
@@ -231,7 +231,7 @@ public static class InstallEngine
         }
 
         // Install .NET directly if it is still missing.
-        if (!dotnet && !DotNetRuntime.IsInstalled(10))
+        if (!dotnet && !DotNetRuntime.IsInstalled(DotNetRuntime.Major))
             DotNetRuntime.TryInstall(onPhase, ct);
     }
 

@@ -16,7 +16,7 @@ public static class DirectXRedist
 /// <summary>The .NET desktop runtime, from Microsoft's installer.</summary>
 public static class DotNetRuntime
 {
-    private const int Major = 10;
+    public const int Major = 10;
 
     /// <summary>True when a Microsoft.WindowsDesktop.App of that major version is in the machine's
     /// dotnet folder.</summary>

@@ -114,7 +114,7 @@ public static class UninstallEngine
         }
         // The manifest is deleted only after the whole loop, so a cancelled run leaves it behind
         // and a later run still finds the known file list.
-        try { File.Delete(Path.Combine(installDir, "uninstall-manifest.json")); } catch { }
+        try { File.Delete(Path.Combine(installDir, InstallRecord.ManifestName)); } catch { }
     }
 
     private static void RemoveRuntimeFolders(string installDir)
