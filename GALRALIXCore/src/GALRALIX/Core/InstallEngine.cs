@@ -102,13 +102,13 @@ public static class InstallEngine
         foreach (var f in ReadInstalledFiles(installDir)) all.Add(f);
 
         // Edits go to a copy made by a JSON round trip, not to cfg.
-        var payloadCopy = SetupConfig.FromJson(cfg.ToJson());
+        var cfgCopy = SetupConfig.FromJson(cfg.ToJson());
         // Sorted so the packed list has a stable order.
-        payloadCopy.InstalledFiles = FileList.Pack(all.OrderBy(f => f, StringComparer.OrdinalIgnoreCase));
-        payloadCopy.Language = Lang.Current;   // uninstall runs as its own process
+        cfgCopy.InstalledFiles = FileList.Pack(all.OrderBy(f => f, StringComparer.OrdinalIgnoreCase));
+        cfgCopy.Language = Lang.Current;   // uninstall runs as its own process
 
         var path = Path.Combine(installDir, UninstallerName);
-        var overlay = System.Text.Encoding.UTF8.GetBytes(payloadCopy.ToJson());
+        var overlay = System.Text.Encoding.UTF8.GetBytes(cfgCopy.ToJson());
 
         // Copy the stub, then append the config overlay and its footer.
         using (var src = File.OpenRead(setupExe))
